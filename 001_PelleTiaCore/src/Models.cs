@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace PelleTia.Core;
 
-public sealed record IngestionResult(bool Imported, string Message, string ContentHash, string ArchivePath);
+public sealed record IngestionResult(bool Imported, string Message, string ContentHash = "", string ArchivePath = "");
 
 public interface IWowDiscoveryService
 {

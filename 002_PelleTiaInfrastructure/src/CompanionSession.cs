@@ -22,6 +22,7 @@ public sealed class CompanionSession : IDisposable
     private sealed record LoginResponse(string Email, string DisplayName);
     public HttpClient Client { get; }
     public string ServerUrl { get; }
+    public bool IsConfigured => ServerUrl.Length > 0;
     public bool IsAuthenticated { get; private set; }
     public string DisplayName { get; private set; } = "";
     private readonly HttpClientHandler handler;

@@ -11,6 +11,31 @@ public sealed partial class WowDiscoveryService(IEnumerable<string>? searchRoots
 
     public IReadOnlyList<string> FindRetailDirectories() => FindDirectories("retail");
 
+    /// <summary>
+    /// Accepts the edition folder itself (its name ends with _retail_ or _classic_beta_) or the
+    /// install root that holds it; returns the edition folder's full path, or null.
+    /// </summary>
+    public static string? ResolveDirectory(string? path, string gameVersion)
+    {
+        var edition = gameVersion switch { WowGame.Retail => "_retail_", WowGame.Forever => "_classic_beta_", _ => null };
+        if (string.IsNullOrWhiteSpace(path) || edition is null) return null;
+        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path.Trim()));
+        if (!Directory.Exists(full)) return null;
+        if (Path.GetFileName(full).EndsWith(edition, StringComparison.OrdinalIgnoreCase)) return full;
+        var subfolder = Path.Combine(full, edition);
+        return Directory.Exists(subfolder) ? subfolder : null;
+    }
+
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    private static void AddWindowsRegistryPaths(List<string> candidates)
+    {
+        foreach (var name in new[] { @"SOFTWARE\WOW6432Node\Blizzard Entertainment\World of Warcraft", @"SOFTWARE\Blizzard Entertainment\World of Warcraft" })
+        {
+            using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(name);
+            if (key?.GetValue("InstallPath") is string path && !string.IsNullOrWhiteSpace(path)) candidates.Add(path);
+        }
+    }
+
     public IReadOnlyList<string> FindDirectories(string gameVersion)
     {
         var comparer = OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;

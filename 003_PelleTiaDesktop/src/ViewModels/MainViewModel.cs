@@ -142,7 +142,7 @@ public partial class MainViewModel : ViewModelBase
             // "C:\a\b\c" becomes "C:\a". The result is compared case-insensitively with each
             // candidate's full path.
             var monitoredRoot = trustedSource is null ? null : Path.GetDirectoryName(Path.GetDirectoryName(trustedSource));
-            var candidates = discovery.DiscoverInstallations();
+            var candidates = discovery.FindRetailDirectories();
             var candidate = monitoredRoot is null
                 ? candidates.FirstOrDefault()
                 : candidates.FirstOrDefault(x => string.Equals(Path.GetFullPath(x), monitoredRoot, StringComparison.OrdinalIgnoreCase));
@@ -214,7 +214,7 @@ public partial class MainViewModel : ViewModelBase
         IsBusy = true;
         // Discovery runs on the thread pool. The collection is filled after the await returns to
         // the UI context.
-        var found = await Task.Run(discovery.DiscoverInstallations);
+        var found = await Task.Run(discovery.FindRetailDirectories);
         DetectedInstallations.Clear();
         foreach (var path in found) DetectedInstallations.Add(path);
         // Setting this fires OnSelectedInstallationChanged, which copies the path into

@@ -1,0 +1,16 @@
+#!/usr/bin/env bash
+# Builds and starts the PelleTia desktop companion with the stand-ins from stubs/.
+set -euo pipefail
+cd "$(dirname "$0")"
+as_root() { if [ "$(id -u)" -eq 0 ]; then "$@"; else sudo "$@"; fi; }
+# .NET puts LocalApplicationData in ~/.local/share only when that folder exists; else data lands in ./PelleTia.
+mkdir -p "$HOME/.local/share"
+# Open Local Data and Diagnostics ask xdg-open to open a folder; a machine without one gets the stand-in.
+command -v xdg-open >/dev/null || export PATH="$PWD/stubs/bin:$PATH"
+dotnet build 003_PelleTiaDesktop/src/PelleTia.Desktop.csproj -v quiet -nologo
+app=003_PelleTiaDesktop/src/bin/Debug/net10.0/PelleTia.Desktop
+if [ -z "${DISPLAY:-}" ]; then
+  command -v xvfb-run >/dev/null || { as_root apt-get update -q && as_root apt-get install -y -q xvfb xauth; }
+  exec xvfb-run -a "$app"
+fi
+exec "$app"

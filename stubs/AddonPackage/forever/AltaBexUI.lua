@@ -1,0 +1,1 @@
+-- Stand-in for the guild's addon package (the real addon is not part of this repository).
