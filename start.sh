@@ -7,10 +7,13 @@ as_root() { if [ "$(id -u)" -eq 0 ]; then "$@"; else sudo "$@"; fi; }
 mkdir -p "$HOME/.local/share"
 # Open Local Data and Diagnostics ask xdg-open to open a folder; a machine without one gets the stand-in.
 command -v xdg-open >/dev/null || export PATH="$PWD/stubs/bin:$PATH"
+# The website stand-in runs while the desktop runs.
+. stubs/website/serve.sh
 dotnet build 003_PelleTiaDesktop/src/PelleTia.Desktop.csproj -v quiet -nologo
 app=003_PelleTiaDesktop/src/bin/Debug/net10.0/PelleTia.Desktop
 if [ -z "${DISPLAY:-}" ]; then
   command -v xvfb-run >/dev/null || { as_root apt-get update -q && as_root apt-get install -y -q xvfb xauth; }
-  exec xvfb-run -a "$app"
+  xvfb-run -a "$app"
+else
+  "$app"
 fi
-exec "$app"

@@ -7,9 +7,12 @@ command -v dotnet >/dev/null || { echo "The .NET 10 SDK (dotnet) is required." >
 mkdir -p "$HOME/.local/share"
 # Open Local Data and Diagnostics ask xdg-open to open a folder; a machine without one gets the stand-in.
 command -v xdg-open >/dev/null || export PATH="$PWD/stubs/bin:$PATH"
+dotnet build PelleTia.sln -v quiet -nologo
+# The tests of the server jobs talk to the website stand-in.
+. stubs/website/serve.sh
 log=$(mktemp)
 status=0
-dotnet test PelleTia.sln 2>&1 | tee "$log" || status=$?
+dotnet test PelleTia.sln --no-build 2>&1 | tee "$log" || status=$?
 passed=$(grep -oE 'Passed: +[0-9]+' "$log" | awk '{ n += $2 } END { print n + 0 }')
 failed=$(grep -oE 'Failed: +[0-9]+' "$log" | awk '{ n += $2 } END { print n + 0 }')
 rm -f "$log"
