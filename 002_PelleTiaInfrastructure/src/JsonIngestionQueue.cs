@@ -126,7 +126,7 @@ public sealed class JsonIngestionQueue : IIngestionQueue
         try
         {
             var queue = (await ReadInternalAsync(token)).ToList();
-            var removed = SnapshotRetention.Prune(queue, dataDirectory);
+            var removed = SnapshotRetention.Prune(queue, dataDirectory, retentionDays, maximumSnapshots);
             // The queue file is rewritten only when something was pruned.
             if (removed > 0) await WriteInternalAsync(queue, token);
             return removed;

@@ -35,13 +35,17 @@ public sealed class QueueUploadMonitor : IDisposable
 
     private async Task RunAsync(CancellationToken token)
     {
-        // Only cancellation from Dispose is swallowed.
+        // Cancellation from Dispose ends the loop; any other failure ends only that pass, so the
+        // next tick tries again.
         try
         {
             // The first pass runs one interval after construction. The loop ends when the timer is
             // disposed or the token is cancelled.
             while (await timer.WaitForNextTickAsync(token))
-                await UploadPendingAsync(token);
+            {
+                try { await UploadPendingAsync(token); }
+                catch (Exception) when (!token.IsCancellationRequested) { }
+            }
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
@@ -79,100 +83,108 @@ public sealed class QueueUploadMonitor : IDisposable
             var failed = 0;
             var changed = false;
             string lastMessage = "";
-            foreach (var record in pending)
+            // The statuses reached so far are written even when a read fails or the pass is
+            // cancelled partway, so uploaded records are not sent again.
+            try
             {
-                // A missing archive is counted as failed without stopping the pass. Its new status
-                // drops it from later passes.
-                if (!File.Exists(record.ArchivePath))
+                foreach (var record in pending)
                 {
-                    record.Status = "Missing archive";
-                    changed = true;
-                    failed++;
-                    continue;
-                }
-                var account = record.Account;
-                var guild = record.GuildName;
-                var realm = record.GuildRealm;
-                var region = "";
-                var guildRealm = Realm(record.Character);
-                var character = record.Character;
-                var captured = record.CapturedUtc;
-                var raw = await File.ReadAllTextAsync(record.ArchivePath, token);
-                var capturedText = SavedVariablesProcessor.ForGuildUpload(raw);
-                var processed = File.Exists(record.ProcessedPath) ? await File.ReadAllTextAsync(record.ProcessedPath, token) : null;
-                var payload = new
-                {
-                    account,
-                    gameVersion = record.GameVersion,
-                    guildName = guild,
-                    guildRealm = realm,
-                    region,
-                    characterRealm = guildRealm,
-                    characterName = character,
-                    capturedUtc = captured,
-                    capturedText,
-                    processedText = processed,
-                    processorVersion = "1.0"
-                };
-                using var request = new HttpRequestMessage(HttpMethod.Post, "api/v1/snapshots")
-                {
-                    Content = JsonContent.Create(payload)
-                };
-                try
-                {
-                    using var response = await client.SendAsync(request, token);
-                    if (response.IsSuccessStatusCode)
+                    // A missing archive is counted as failed without stopping the pass. Its new status
+                    // drops it from later passes.
+                    if (!File.Exists(record.ArchivePath))
                     {
-                        record.Status = "Uploaded";
+                        record.Status = "Missing archive";
                         changed = true;
-                        uploaded++;
+                        failed++;
                         continue;
                     }
-                    else if (await IsUnregisteredGuildAsync(response, token))
+                    var account = record.Account;
+                    var guild = record.GuildName;
+                    var realm = record.GuildRealm;
+                    var region = "";
+                    var guildRealm = Realm(record.Character);
+                    var character = record.Character;
+                    var captured = record.CapturedUtc;
+                    var raw = await File.ReadAllTextAsync(record.ArchivePath, token);
+                    var capturedText = SavedVariablesProcessor.ForGuildUpload(raw);
+                    var processed = File.Exists(record.ProcessedPath) ? await File.ReadAllTextAsync(record.ProcessedPath, token) : null;
+                    var payload = new
                     {
-                        record.Status = "Skipped - unregistered guild";
-                        changed = true;
-                        skipped++;
-                        continue;
-                    }
-                    else
+                        account,
+                        gameVersion = record.GameVersion,
+                        guildName = guild,
+                        guildRealm = realm,
+                        region,
+                        characterRealm = guildRealm,
+                        characterName = character,
+                        capturedUtc = captured,
+                        capturedText,
+                        processedText = processed,
+                        processorVersion = "1.0"
+                    };
+                    using var request = new HttpRequestMessage(HttpMethod.Post, "api/v1/snapshots")
                     {
-                        lastMessage = $"HTTP {(int)response.StatusCode} {response.ReasonPhrase}";
-                        // 401/403 marks the record, which keeps it in the retry filter, then still
-                        // stops the pass.
-                        if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
+                        Content = JsonContent.Create(payload)
+                    };
+                    try
+                    {
+                        using var response = await client.SendAsync(request, token);
+                        if (response.IsSuccessStatusCode)
                         {
-                            record.Status = "Authentication failed";
+                            record.Status = "Uploaded";
                             changed = true;
-                            failed++;
+                            uploaded++;
+                            continue;
+                        }
+                        else if (await IsUnregisteredGuildAsync(response, token))
+                        {
+                            record.Status = "Skipped - unregistered guild";
+                            changed = true;
+                            skipped++;
+                            continue;
+                        }
+                        else
+                        {
+                            lastMessage = $"HTTP {(int)response.StatusCode} {response.ReasonPhrase}";
+                            // 401/403 marks the record, which keeps it in the retry filter, then still
+                            // stops the pass.
+                            if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
+                            {
+                                record.Status = "Authentication failed";
+                                changed = true;
+                                failed++;
+                            }
                         }
                     }
+                    catch (HttpRequestException exception)
+                    {
+                        lastMessage = exception.Message;
+                    }
+                    catch (TaskCanceledException) when (!token.IsCancellationRequested)
+                    {
+                        lastMessage = "Request timed out.";
+                    }
+                    // Any result other than success or an unregistered guild ends the pass. Later
+                    // records keep their status for the next pass, and failures other than 401/403 are
+                    // neither marked nor counted as failed.
+                    break;
                 }
-                catch (HttpRequestException exception)
-                {
-                    lastMessage = exception.Message;
-                }
-                catch (TaskCanceledException) when (!token.IsCancellationRequested)
-                {
-                    lastMessage = "Request timed out.";
-                }
-                // Any result other than success or an unregistered guild ends the pass. Later
-                // records keep their status for the next pass, and failures other than 401/403 are
-                // neither marked nor counted as failed.
-                break;
             }
-            if (changed)
+            finally
             {
-                // Writing to a temporary file and then replacing the queue means an interrupted
-                // write leaves the previous queue intact.
-                var temporaryPath = queuePath + ".upload.tmp";
-                await using (var temporary = File.Create(temporaryPath))
-                    await JsonSerializer.SerializeAsync(temporary, items, options, token);
-                File.Move(temporaryPath, queuePath, true);
+                if (changed)
+                {
+                    // Writing to a temporary file and then replacing the queue means an interrupted
+                    // write leaves the previous queue intact.
+                    var temporaryPath = queuePath + ".upload.tmp";
+                    await using (var temporary = File.Create(temporaryPath))
+                        await JsonSerializer.SerializeAsync(temporary, items, options, CancellationToken.None);
+                    File.Move(temporaryPath, queuePath, true);
+                }
             }
             // Pruning runs on every pass that reaches it, even with no uploads. The queue is
             // rewritten only when Prune reports a positive count.
-            if (SnapshotRetention.Prune(items, Path.GetDirectoryName(queuePath)) > 0)
+            if (SnapshotRetention.Prune(items, Path.GetDirectoryName(queuePath), configuration.LocalRetentionDays, configuration.MaximumLocalSnapshots) > 0)
             {
                 var temporaryPath = queuePath + ".upload.tmp";
                 await using (var temporary = File.Create(temporaryPath))

@@ -7,17 +7,19 @@ internal static class SnapshotRetention
 {
     internal const int CompletedSnapshotsToKeep = 5;
 
-    internal static int Prune(List<QueueRecord> records, string ingestionDirectory)
+    internal static int Prune(List<QueueRecord> records, string ingestionDirectory, int retentionDays, int maximumSnapshots)
     {
         // The trailing separator stops a sibling folder that shares the prefix from counting as
         // inside the root.
         string root = Path.GetFullPath(ingestionDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        // Records are sorted newest first before grouping, so each game version keeps its five
-        // most recent uploads and returns the rest.
+        // Records are sorted newest first before grouping, so each game version keeps its most
+        // recent uploads up to the maximum, drops those older than the retention days and returns
+        // the rest.
+        var cutoff = DateTimeOffset.UtcNow.AddDays(-retentionDays);
         var extras = records.Where(x => x.Status.Equals("Uploaded", StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(x => x.QueuedUtc)
             .GroupBy(x => x.GameVersion)
-            .SelectMany(group => group.Skip(CompletedSnapshotsToKeep))
+            .SelectMany(group => group.Where((x, index) => index >= maximumSnapshots || x.QueuedUtc < cutoff))
             .ToArray();
         static bool SamePath(string? path, string full) => !string.IsNullOrWhiteSpace(path) && Path.GetFullPath(path).Equals(full, StringComparison.OrdinalIgnoreCase);
         void DeleteCopy(string? path, QueueRecord owner)

@@ -20,6 +20,19 @@ public class DesktopJobTests
         Assert.Equal("reports: 2 | roster: 1", model.LatestSectionStatus);
         Assert.Equal("Version 1.0.0", model.UpdateStatus);
         Assert.Equal("Ready", model.Activity[0].Title);
+
+        // A settings file that does not load, or an install that throws, is reported and the rest
+        // of start-up still runs; the unreadable settings are not saved over.
+        var broken = Wow.Folder(("ALPHA", Wow.ValidLua));
+        var settings = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(broken)!, "data")).FullName;
+        File.WriteAllText(Path.Combine(settings, "configuration.json"), "{");
+        (model, _) = await Wow.StartAsync(broken);
+        Assert.Equal(("Version 1.0.0", "{"), (model.UpdateStatus, File.ReadAllText(Path.Combine(settings, "configuration.json"))));
+        Assert.Contains(model.Activity, item => item.Title == "Settings could not be loaded");
+        var blocked = Wow.Folder(("ALPHA", Wow.ValidLua));
+        File.WriteAllText(Path.Combine(blocked, "_retail_", "Interface"), "");
+        (model, _) = await Wow.StartAsync(blocked);
+        Assert.Equal(("Needs configuration", "1 queued", "Version 1.0.0"), (model.AddonStatus, model.PendingStatus, model.UpdateStatus));
     }
 
     [Fact]
@@ -41,11 +54,20 @@ public class DesktopJobTests
     public async Task DetectFillsTheListAndCopiesTheFoundFolder()
     {
         var root = Wow.Folder();
-        var (model, _) = await Wow.StartAsync(root);
+        var unreadable = false;
+        IEnumerable<string> Roots() { if (unreadable) throw new IOException("Access to the path is denied."); yield return root; }
+        var (model, _) = await Wow.StartAsync(root, roots: Roots());
         model.WowRetailDirectory = "";
         await model.DetectWowCommand.ExecuteAsync(null);
         Assert.Equal([Path.Combine(root, "_retail_")], model.DetectedInstallations);
         Assert.Equal(model.DetectedInstallations[0], model.WowRetailDirectory);
+
+        // A search that throws is reported and leaves the other commands free to run.
+        unreadable = true;
+        await model.DetectWowCommand.ExecuteAsync(null);
+        Assert.Equal("Detection failed: Access to the path is denied.", model.WowPathStatus);
+        await model.InstallAddonCommand.ExecuteAsync(null);
+        Assert.Equal("v1.0.0 · current", model.AddonStatus);
     }
 
     [Fact]

@@ -91,5 +91,9 @@ public class IngestionTests
         Assert.Equal(["1", "2", "3", "4", "5", "9", "10"], (await queue.ReadAsync()).Select(r => r.Id));
         Assert.True(File.Exists(outside) && File.Exists(records[0].ArchivePath));
         Assert.False(File.Exists(records[7].ArchivePath));
+
+        // The configured count and age apply too; pending records stay however old they are.
+        Assert.Equal(2, await queue.ApplyRetentionAsync(9, 4));
+        Assert.Equal(["1", "2", "3", "4", "9"], (await queue.ReadAsync()).Select(r => r.Id));
     }
 }

@@ -100,6 +100,15 @@ public class ServerJobTests
         result = await monitor.UploadPendingAsync();
         Assert.Equal((true, 1, 0, 1, "No upload completed. HTTP 401 Unauthorized"), (result.Ready, result.PendingBefore, result.Uploaded, result.Failed, result.Message));
         Assert.Equal("Authentication failed", Assert.Single(await queue.ReadAsync()).Status);
+
+        // A 15-second pass that throws, here on an unreadable queue file, leaves the later passes running.
+        var queuePath = Path.Combine(store.DataDirectory, "ingestion", "queue.json");
+        var rows = File.ReadAllText(queuePath).Replace("Authentication failed", "Pending");
+        File.WriteAllText(queuePath, "[");
+        await Task.Delay(TimeSpan.FromSeconds(17));
+        File.WriteAllText(queuePath, rows);
+        for (var i = 0; i < 350 && (await queue.ReadAsync())[0].Status == "Pending"; i++) await Task.Delay(100);
+        Assert.Equal("Authentication failed", Assert.Single(await queue.ReadAsync()).Status);
     }
 
     [Fact]

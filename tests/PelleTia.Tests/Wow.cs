@@ -33,12 +33,12 @@ internal static class Wow
     }
 
     /// <summary>Builds the view model as App does and waits for its start-up to finish.</summary>
-    public static async Task<(MainViewModel Model, JsonConfigurationStore Store)> StartAsync(string root, CompanionConfiguration? stored = null)
+    public static async Task<(MainViewModel Model, JsonConfigurationStore Store)> StartAsync(string root, CompanionConfiguration? stored = null, IEnumerable<string>? roots = null)
     {
         var store = new JsonConfigurationStore(Path.Combine(Path.GetDirectoryName(root)!, "data"));
         if (stored is not null) await store.SaveAsync(stored);
         var session = new CompanionSession();
-        var model = new MainViewModel(store, new WowDiscoveryService([root]), new AddonManager(), new JsonIngestionQueue(store), new QueueUploadMonitor(store, session), session);
+        var model = new MainViewModel(store, new WowDiscoveryService(roots ?? [root]), new AddonManager(), new JsonIngestionQueue(store), new QueueUploadMonitor(store, session), session);
         // Start-up ends with the version check, which on this system only writes the version.
         for (var i = 0; i < 400 && !model.UpdateStatus.StartsWith("Version"); i++) await Task.Delay(50);
         return (model, store);

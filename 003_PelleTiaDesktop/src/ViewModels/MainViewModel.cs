@@ -133,41 +133,49 @@ public partial class MainViewModel : ViewModelBase
 
     private async Task InitializeAsync()
     {
-        var config = await configurationStore.LoadAsync();
-        // Discovery runs only when no folder is stored. After that, the stored folder always wins.
-        if (string.IsNullOrWhiteSpace(config.WowRetailDirectory))
+        var config = new CompanionConfiguration();
+        // A failed step is shown in Activity and start-up goes on, so the install, scan and update
+        // check still run. Settings that could not be loaded are not saved over by discovery.
+        try
         {
-            var trustedSource = FindDevelopmentAddonSource();
-            // Goes two directory levels up from the folder that holds the addon files, so
-            // "C:\a\b\c" becomes "C:\a". The result is compared case-insensitively with each
-            // candidate's full path.
-            var monitoredRoot = trustedSource is null ? null : Path.GetDirectoryName(Path.GetDirectoryName(trustedSource));
-            var candidates = discovery.FindRetailDirectories();
-            var candidate = monitoredRoot is null
-                ? candidates.FirstOrDefault()
-                : candidates.FirstOrDefault(x => string.Equals(Path.GetFullPath(x), monitoredRoot, StringComparison.OrdinalIgnoreCase));
-            // This only matters when a monitored root was found but matched no candidate. Without
-            // a root, the first candidate was already taken.
-            if (candidate is null && candidates.Count == 1) candidate = candidates[0];
-            if (candidate is not null)
+            config = await configurationStore.LoadAsync();
+            // Discovery runs only when no folder is stored. After that, the stored folder always wins.
+            if (string.IsNullOrWhiteSpace(config.WowRetailDirectory))
             {
-                WowRetailDirectory = candidate;
-                // This must come after the assignment above, because the WowRetailDirectory change
-                // hook overwrites WowPathStatus.
-                WowPathStatus = "Found WoW automatically";
-                config.WowRetailDirectory = candidate;
-                // Saved right away, so later launches skip discovery.
-                await configurationStore.SaveAsync(config);
+                var trustedSource = FindDevelopmentAddonSource();
+                // Goes two directory levels up from the folder that holds the addon files, so
+                // "C:\a\b\c" becomes "C:\a". The result is compared case-insensitively with each
+                // candidate's full path.
+                var monitoredRoot = trustedSource is null ? null : Path.GetDirectoryName(Path.GetDirectoryName(trustedSource));
+                var candidates = discovery.FindRetailDirectories();
+                var candidate = monitoredRoot is null
+                    ? candidates.FirstOrDefault()
+                    : candidates.FirstOrDefault(x => string.Equals(Path.GetFullPath(x), monitoredRoot, StringComparison.OrdinalIgnoreCase));
+                // This only matters when a monitored root was found but matched no candidate. Without
+                // a root, the first candidate was already taken.
+                if (candidate is null && candidates.Count == 1) candidate = candidates[0];
+                if (candidate is not null)
+                {
+                    WowRetailDirectory = candidate;
+                    // This must come after the assignment above, because the WowRetailDirectory change
+                    // hook overwrites WowPathStatus.
+                    WowPathStatus = "Found WoW automatically";
+                    config.WowRetailDirectory = candidate;
+                    // Saved right away, so later launches skip discovery.
+                    await configurationStore.SaveAsync(config);
+                }
             }
+            // Assigning an equal value does not fire the change hook, so an automatic-detection status
+            // survives this line.
+            WowRetailDirectory = config.WowRetailDirectory;
+            InstallAddonAutomatically = config.InstallAddonAutomatically;
+            MonitorSavedVariables = config.MonitorSavedVariables;
+            EnableDataUpload = config.EnableDataUpload;
+            MinimizeToTray = config.MinimizeToTray;
         }
-        // Assigning an equal value does not fire the change hook, so an automatic-detection status
-        // survives this line.
-        WowRetailDirectory = config.WowRetailDirectory;
-        InstallAddonAutomatically = config.InstallAddonAutomatically;
-        MonitorSavedVariables = config.MonitorSavedVariables;
-        EnableDataUpload = config.EnableDataUpload;
-        MinimizeToTray = config.MinimizeToTray;
-        await session.RestoreAsync();
+        catch (Exception ex) { AddActivity("Settings could not be loaded", ex.Message, "error"); }
+        try { await session.RestoreAsync(); }
+        catch (Exception ex) { AddActivity("Session restore failed", ex.Message, "warning"); }
         IsAuthenticated = session.IsAuthenticated;
         ConnectionStatus = session.IsAuthenticated
             ? "Connected to " + session.ServerUrl
@@ -211,17 +219,22 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private async Task DetectWowAsync()
     {
+        if (IsBusy) return;
         IsBusy = true;
-        // Discovery runs on the thread pool. The collection is filled after the await returns to
-        // the UI context.
-        var found = await Task.Run(discovery.FindRetailDirectories);
-        DetectedInstallations.Clear();
-        foreach (var path in found) DetectedInstallations.Add(path);
-        // Setting this fires OnSelectedInstallationChanged, which copies the path into
-        // WowRetailDirectory.
-        SelectedInstallation = found.FirstOrDefault();
-        if (SelectedInstallation is null) WowPathStatus = "No retail WoW folder was detected. Paste the folder path below.";
-        IsBusy = false;
+        try
+        {
+            // Discovery runs on the thread pool. The collection is filled after the await returns
+            // to the UI context.
+            var found = await Task.Run(discovery.FindRetailDirectories);
+            DetectedInstallations.Clear();
+            foreach (var path in found) DetectedInstallations.Add(path);
+            // Setting this fires OnSelectedInstallationChanged, which copies the path into
+            // WowRetailDirectory.
+            SelectedInstallation = found.FirstOrDefault();
+            if (SelectedInstallation is null) WowPathStatus = "No retail WoW folder was detected. Paste the folder path below.";
+        }
+        catch (Exception ex) { WowPathStatus = "Detection failed: " + ex.Message; }
+        finally { IsBusy = false; }
     }
 
     /// <summary>
@@ -271,7 +284,11 @@ public partial class MainViewModel : ViewModelBase
             AddActivity(result.Success ? "Signed in" : "Sign-in failed", result.Message, result.Success ? "success" : "error");
             // The pending queue is uploaded right after a successful sign-in, while IsBusy is
             // still held.
-            if (result.Success) await uploadMonitor.UploadPendingAsync();
+            if (result.Success)
+            {
+                try { await uploadMonitor.UploadPendingAsync(); }
+                catch (Exception ex) { AddActivity("Upload after sign-in failed", ex.Message, "error"); }
+            }
         }
         catch (Exception ex)
         {
@@ -348,6 +365,7 @@ public partial class MainViewModel : ViewModelBase
             AddonStatus = result.Success ? "v" + (result.InstalledVersion ?? "?") + " · " + (result.Changed ? "updated" : "current") : "Needs configuration";
             AddActivity(result.Success ? "Addon ready" : "Addon update failed", result.Message, result.Success ? "success" : "error");
         }
+        catch (Exception ex) { AddonStatus = "Needs configuration"; AddActivity("Addon update failed", ex.Message, "error"); }
         finally { IsBusy = false; }
     }
 
