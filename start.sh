@@ -9,8 +9,8 @@ mkdir -p "$HOME/.local/share"
 command -v xdg-open >/dev/null || export PATH="$PWD/stubs/bin:$PATH"
 # The website stand-in runs while the desktop runs.
 . stubs/website/serve.sh
-dotnet build 003_PelleTiaDesktop/src/PelleTia.Desktop.csproj -v quiet -nologo
-app=003_PelleTiaDesktop/src/bin/Debug/net10.0/PelleTia.Desktop
+dotnet build src/PelleTia.Desktop/PelleTia.Desktop.csproj -v quiet -nologo
+app=src/PelleTia.Desktop/bin/Debug/net10.0/PelleTia.Desktop
 if [ -z "${DISPLAY:-}" ]; then
   command -v xvfb-run >/dev/null || { as_root apt-get update -q && as_root apt-get install -y -q xvfb xauth; }
   xvfb-run -a "$app"
