@@ -7,23 +7,23 @@ namespace PelleTia.Core;
 /// </summary>
 public sealed class CompanionConfiguration
 {
-    public string GameVersion { get; set; } = "retail";
+    public string GameVersion { get; set; } = WowGame.Retail;
     public bool? RetailEnabled { get; set; }
     public bool? ForeverEnabled { get; set; }
     /// <summary>
     /// A null flag means no explicit choice. Forever then counts as enabled when it is selected or
     /// its directory differs from the default path.
     /// </summary>
-    public bool IsGameEnabled(string game) => game == "retail" ? RetailEnabled ?? (!string.IsNullOrWhiteSpace(WowRetailDirectory)||GameVersion=="retail") : game == "forever" && (ForeverEnabled ?? (GameVersion=="forever"||(!string.IsNullOrWhiteSpace(WowForeverDirectory)&&WowForeverDirectory!=@"C:\Program Files (x86)\World of Warcraft_classic_beta_")));
+    public bool IsGameEnabled(string game) => game == WowGame.Retail ? RetailEnabled ?? (!string.IsNullOrWhiteSpace(WowRetailDirectory)||GameVersion==WowGame.Retail) : game == WowGame.Forever && (ForeverEnabled ?? (GameVersion==WowGame.Forever||(!string.IsNullOrWhiteSpace(WowForeverDirectory)&&WowForeverDirectory!=WowGame.ForeverDefaultDirectory)));
     /// <summary>
     /// The copy is shallow, but every member is a string or value type. Retail is listed before
     /// forever, and the list is empty when both are off.
     /// </summary>
-    public CompanionConfiguration ForGame(string game){if(!WowGame.IsValid(game))throw new ArgumentException("Unknown game profile.",nameof(game));var copy=(CompanionConfiguration)MemberwiseClone();copy.GameVersion=game;return copy;}public IEnumerable<CompanionConfiguration> EnabledProfiles(){foreach(var game in new[]{"retail","forever"})if(IsGameEnabled(game))yield return ForGame(game);}
-    public string WowForeverDirectory { get; set; } = @"C:\Program Files (x86)\World of Warcraft_classic_beta_";
+    public CompanionConfiguration ForGame(string game){if(!WowGame.IsValid(game))throw new ArgumentException("Unknown game profile.",nameof(game));var copy=(CompanionConfiguration)MemberwiseClone();copy.GameVersion=game;return copy;}public IEnumerable<CompanionConfiguration> EnabledProfiles(){foreach(var game in new[]{WowGame.Retail,WowGame.Forever})if(IsGameEnabled(game))yield return ForGame(game);}
+    public string WowForeverDirectory { get; set; } = WowGame.ForeverDefaultDirectory;
     public string WowRetailDirectory { get; set; } = "";
     [JsonIgnore]
-    public string ActiveDirectory => GameVersion=="forever" ? WowForeverDirectory : WowRetailDirectory;
+    public string ActiveDirectory => GameVersion==WowGame.Forever ? WowForeverDirectory : WowRetailDirectory;
     public bool InstallAddonAutomatically { get; set; } = true;
     public bool InstallDungeonMadness { get; set; }
     public bool EnableDataUpload { get; set; }

@@ -8,7 +8,7 @@ public sealed class QueueRecord
     public required string Sha256 { get; init; }
     public required DateTimeOffset CapturedUtc { get; init; }
     public required DateTimeOffset QueuedUtc { get; init; }
-    public string GameVersion { get; init; } = "retail";
+    public string GameVersion { get; init; } = WowGame.Retail;
     public string ProcessedPath { get; init; } = "";
     public string GuildName { get; init; } = "";
     public string GuildRealm { get; init; } = "";

@@ -24,9 +24,9 @@ public sealed class AddonManager : IAddonManager
         if (retail is null)
             return new AddonInstallResult(false, false, $"Select a valid {WowGame.Label(configuration.GameVersion)} directory.", null);
         var sourceRoot = packageDirectory ?? Path.Combine(AppContext.BaseDirectory, "AddonPackage");
-        if (configuration.GameVersion == "forever") sourceRoot = Path.Combine(sourceRoot, "forever");
+        if (configuration.GameVersion == WowGame.Forever) sourceRoot = Path.Combine(sourceRoot, "forever");
         // The "forever" profile installs from its own subfolder and needs one more profile file.
-        var files = PackageFiles.Concat(configuration.GameVersion == "forever" ? ["AltaBexGameProfile.lua"] : []).ToArray();
+        var files = PackageFiles.Concat(configuration.GameVersion == WowGame.Forever ? ["AltaBexGameProfile.lua"] : []).ToArray();
         var manifest = Path.Combine(sourceRoot, "Assets", "manifest.txt");
         if (File.Exists(manifest))
         {
@@ -69,7 +69,7 @@ public sealed class AddonManager : IAddonManager
         // Read after copying so the result reports the version now on disk.
         var version = ReadInstalledVersion(retail);
         const string message = "Addon installed or updated. Reload WoW to activate it.";
-        if (configuration.InstallDungeonMadness && configuration.GameVersion != "forever")
+        if (configuration.InstallDungeonMadness && configuration.GameVersion != WowGame.Forever)
         {
             var companionSource = Path.Combine(sourceRoot, "AltaBexDungeonMadness");
             string[] companionFiles =

@@ -90,5 +90,5 @@ public sealed class ChapterPolicySync(HttpClient client, IWowDiscoveryService di
         }
         return result;
     }
-    private sealed record Chapter(Guid Id, string BlizzardGuildId, string Region, string GameVersion = "retail");
+    private sealed record Chapter(Guid Id, string BlizzardGuildId, string Region, string GameVersion = WowGame.Retail);
 }

@@ -7,9 +7,9 @@ public sealed partial class WowDiscoveryService(IEnumerable<string>? searchRoots
 {
     private IEnumerable<string>? _searchRoots = searchRoots;
 
-    public static string? ResolveRetailDirectory(string? selectedPath) => ResolveDirectory(selectedPath, "retail");
+    public static string? ResolveRetailDirectory(string? selectedPath) => ResolveDirectory(selectedPath, WowGame.Retail);
 
-    public IReadOnlyList<string> FindRetailDirectories() => FindDirectories("retail");
+    public IReadOnlyList<string> FindRetailDirectories() => FindDirectories(WowGame.Retail);
 
     /// <summary>
     /// Accepts the edition folder itself (its name ends with _retail_ or _classic_beta_) or the
@@ -41,7 +41,7 @@ public sealed partial class WowDiscoveryService(IEnumerable<string>? searchRoots
         var comparer = OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
         // Injected roots replace the default candidates entirely; duplicates that resolve to the
         // same folder collapse, case-insensitively only on Windows.
-        return (_searchRoots ?? DefaultCandidates().Append("C:\\Program Files (x86)\\World of Warcraft_classic_beta_"))
+        return (_searchRoots ?? DefaultCandidates().Append(WowGame.ForeverDefaultDirectory))
             .Select(path => ResolveDirectory(path, gameVersion))
             .OfType<string>()
             .Distinct(comparer)
@@ -125,7 +125,7 @@ public sealed partial class WowDiscoveryService(IEnumerable<string>? searchRoots
         return candidates;
     }
 
-    public IReadOnlyList<SavedVariablesFile> FindSavedVariables(string retailDirectory) => FindSavedVariables(retailDirectory, "retail");
+    public IReadOnlyList<SavedVariablesFile> FindSavedVariables(string retailDirectory) => FindSavedVariables(retailDirectory, WowGame.Retail);
 
     public IReadOnlyList<SavedVariablesFile> FindSavedVariables(string retailDirectory, string gameVersion)
     {
