@@ -98,26 +98,19 @@ public sealed class QueueUploadMonitor : IDisposable
                         failed++;
                         continue;
                     }
-                    var account = record.Account;
-                    var guild = record.GuildName;
-                    var realm = record.GuildRealm;
-                    var region = "";
-                    var guildRealm = Realm(record.Character);
-                    var character = record.Character;
-                    var captured = record.CapturedUtc;
                     var raw = await File.ReadAllTextAsync(record.ArchivePath, token);
                     var capturedText = SavedVariablesProcessor.ForGuildUpload(raw);
                     var processed = File.Exists(record.ProcessedPath) ? await File.ReadAllTextAsync(record.ProcessedPath, token) : null;
                     var payload = new
                     {
-                        account,
+                        account = record.Account,
                         gameVersion = record.GameVersion,
-                        guildName = guild,
-                        guildRealm = realm,
-                        region,
-                        characterRealm = guildRealm,
-                        characterName = character,
-                        capturedUtc = captured,
+                        guildName = record.GuildName,
+                        guildRealm = record.GuildRealm,
+                        region = "",
+                        characterRealm = Realm(record.Character),
+                        characterName = record.Character,
+                        capturedUtc = record.CapturedUtc,
                         capturedText,
                         processedText = processed,
                         processorVersion = "1.0"
