@@ -99,11 +99,11 @@ public sealed class JsonIngestionQueue : IIngestionQueue
     public async Task<SnapshotPreview?> GetLatestPreviewAsync(CancellationToken token = default)
     {
         // Picks by QueuedUtc rather than list position.
-        var queue = (await ReadAsync(token)).OrderByDescending(x => x.QueuedUtc).FirstOrDefault();
-        if (queue is null) return null;
+        var latest = (await ReadAsync(token)).OrderByDescending(x => x.QueuedUtc).FirstOrDefault();
+        if (latest is null) return null;
         // A missing archive reports 0 bytes instead of failing.
-        var bytes = File.Exists(queue.ArchivePath) ? new FileInfo(queue.ArchivePath).Length : 0;
-        return new SnapshotPreview(queue.Account, queue.GuildName, queue.GuildRealm, queue.Character, queue.CapturedUtc, bytes, queue.ValidationStatus, queue.SectionCounts, queue.ArchivePath, queue.ProcessedPath);
+        var bytes = File.Exists(latest.ArchivePath) ? new FileInfo(latest.ArchivePath).Length : 0;
+        return new SnapshotPreview(latest.Account, latest.GuildName, latest.GuildRealm, latest.Character, latest.CapturedUtc, bytes, latest.ValidationStatus, latest.SectionCounts, latest.ArchivePath, latest.ProcessedPath);
     }
 
     public async Task<string> CreateDiagnosticReportAsync(CancellationToken token = default)
