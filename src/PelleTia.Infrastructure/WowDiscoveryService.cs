@@ -3,10 +3,8 @@ using PelleTia.Core;
 
 namespace PelleTia.Infrastructure;
 
-public sealed partial class WowDiscoveryService(IEnumerable<string>? searchRoots = null) : IWowDiscoveryService
+public sealed class WowDiscoveryService(IEnumerable<string>? searchRoots = null) : IWowDiscoveryService
 {
-    private IEnumerable<string>? _searchRoots = searchRoots;
-
     public static string? ResolveRetailDirectory(string? selectedPath) => ResolveDirectory(selectedPath, WowGame.Retail);
 
     public IReadOnlyList<string> FindRetailDirectories() => FindDirectories(WowGame.Retail);
@@ -41,7 +39,7 @@ public sealed partial class WowDiscoveryService(IEnumerable<string>? searchRoots
         var comparer = OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
         // Injected roots replace the default candidates entirely; duplicates that resolve to the
         // same folder collapse, case-insensitively only on Windows.
-        return (_searchRoots ?? DefaultCandidates().Append(WowGame.ForeverDefaultDirectory))
+        return (searchRoots ?? DefaultCandidates().Append(WowGame.ForeverDefaultDirectory))
             .Select(path => ResolveDirectory(path, gameVersion))
             .OfType<string>()
             .Distinct(comparer)
